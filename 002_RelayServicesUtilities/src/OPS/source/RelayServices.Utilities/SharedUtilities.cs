@@ -211,7 +211,7 @@ namespace RelayServices.Utilities
         {
             var result = BashCmd("hostname -I");
 
-            return result;
+            return result.Trim().Split(' ')[0];
         }
 
         // Daemon service
@@ -380,6 +380,8 @@ namespace RelayServices.Utilities
                     {
                         // systemd daemon
                         WriteInfo("Shutting down relay...");
+                        BashCmd("systemctl stop " + LINUX_DAEMON_SERVICE_FILE);
+                        result = !IsDaemonRunning();
 
                         if (result && processId != 0)
                             KillProcess(processId);

@@ -90,7 +90,7 @@ namespace Setup
                 await LogInfo("Download latest Relay");
                 if (string.IsNullOrWhiteSpace(relayZipFile))
                 {
-                    string updaterPath = "https://installers.example/Downloads/Updater/3CXRelayUpdater.json";
+                    string updaterPath = Environment.GetEnvironmentVariable("LANVOLIX_UPDATER_URL") ?? "https://installers.example/Downloads/Updater/3CXRelayUpdater.json";
 
                     utils.WriteInfo("Relay updater text file Path: " + updaterPath);
                     string productJson = await GetContentForFile(updaterPath);
@@ -188,7 +188,7 @@ namespace Setup
             if (Directory.Exists("/opt/lanvolix/relay"))
             {
 
-                if (action == SharedUtilities.Action.New)
+                if (action == SharedUtilities.Action.Install)
                 {
                     utils.WriteError("+------------------------------------------------+");
                     utils.WriteError("|                     WARNING!                   |");
@@ -213,7 +213,7 @@ namespace Setup
 
             if (File.Exists("/etc/systemd/system/lanvolix_relay.service"))
             {
-                if (!utils.LinuxDaemonStop(processId, ref error))
+                if (!utils.LinuxDaemonStop(processId, out error))
                     utils.WriteError("Relay daemon lanvolix_relay.service failed to stop");
 
                 utils.WriteInfo("Delete Relay daemon service file");
@@ -238,7 +238,7 @@ namespace Setup
 
             dir = "/opt/lanvolix";
             Console.WriteLine(dir);
-            if (!utils.CreateDirectory(dir, ref error))
+            if (!utils.CreateDirectory(dir, out error))
             {
                 utils.WriteError(error);
                 return;
@@ -246,7 +246,7 @@ namespace Setup
 
             dir = "/opt/lanvolix/relay";
             Console.WriteLine(dir);
-            if (!utils.CreateDirectory(dir, ref error))
+            if (!utils.CreateDirectory(dir, out error))
             {
                 utils.WriteError(error);
                 return;
@@ -254,7 +254,7 @@ namespace Setup
 
             dir = "/opt/lanvolix/relay/logs";
             Console.WriteLine(dir);
-            if (!utils.CreateDirectory(dir, ref error))
+            if (!utils.CreateDirectory(dir, out error))
             {
                 utils.WriteError(error);
                 return;
@@ -277,7 +277,7 @@ namespace Setup
                 relayZipFile = "LinuxRelay.zip";
                 utils.WriteInfo($@"relayZipFile: {relayZipFile}");
 
-                string updaterPath = "https://installers.example/Downloads/Updater/3CXRelayUpdater.json";
+                string updaterPath = Environment.GetEnvironmentVariable("LANVOLIX_UPDATER_URL") ?? "https://installers.example/Downloads/Updater/3CXRelayUpdater.json";
 
                 utils.WriteInfo("Relay updater text file Path: " + updaterPath);
                 string productJson = await GetContentForFile(updaterPath);
@@ -299,7 +299,7 @@ namespace Setup
 
             // Test if unzip is installed and install if not
             utils.WriteInfo("Check if unzip utility is installed");
-            if (!utils.IsUtilitiyInstalled("unzip", ref error))
+            if (!utils.IsUtilitiyInstalled("unzip", out error))
             {
                 utils.WriteInfo("Installing unzip utility");
                 utils.InstallUtility("unzip");
@@ -324,13 +324,13 @@ namespace Setup
 
 
             utils.WriteInfo("copy Relay daemon service file");
-            if (!utils.CopySystemdServiceFile(ref error))
+            if (!utils.CopySystemdServiceFile(out error))
             {
                 utils.WriteError(error);
                 return;
             }
 
-            utils.OpenFirewallPort("8800", ref error);
+            utils.OpenFirewallPort("8800", out error);
             if (!string.IsNullOrWhiteSpace(error))
                 utils.WriteError(error);
 
@@ -339,7 +339,7 @@ namespace Setup
             utils.BashCmd("sudo systemctl enable lanvolix_relay.service");
 
             bool success = true;
-            if (action == SharedUtilities.Action.New)
+            if (action == SharedUtilities.Action.Install)
             {
                 success = utils.LinuxDaemonStart();
             }

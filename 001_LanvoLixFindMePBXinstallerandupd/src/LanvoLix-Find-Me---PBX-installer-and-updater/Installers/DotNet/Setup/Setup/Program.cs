@@ -42,7 +42,7 @@ namespace Setup
                 if (IsWindows)
                     await setup.RunWinUpdater(0);
                 else
-                    await setup.RunLinuxInstaller(SharedUtilities.Action.New, 0);
+                    await setup.RunLinuxInstaller(SharedUtilities.Action.Install, 0);
             }
 
             else
