@@ -10,15 +10,15 @@ namespace Setup.Tests
 {
     public class InstallerTests
     {
-        private readonly SharedUtilities utils = new SharedUtilities();
+        private static readonly SharedUtilities utils = new SharedUtilities();
 
-        private async Task InstallNewRelay()
+        internal static async Task InstallNewRelay()
         {
             utils.BashCmd("sudo systemctl stop lanvolix_relay.service; sudo rm -rf /opt/lanvolix/relay /etc/systemd/system/lanvolix_relay.service");
             await new Installer().RunLinuxInstaller(SharedUtilities.Action.Install, 0);
         }
 
-        private int RelayProcessId()
+        internal static int RelayProcessId()
         {
             return int.Parse(utils.BashCmd("sudo systemctl show -p MainPID lanvolix_relay.service").Replace("MainPID=", ""));
         }

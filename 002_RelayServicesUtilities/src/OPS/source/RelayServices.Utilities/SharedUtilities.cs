@@ -456,7 +456,7 @@ namespace RelayServices.Utilities
                 ShowRestartingMsg(5);
 
                 Log.Warning("Shutting down Relay daemon " + LINUX_DAEMON_SERVICE_FILE);
-                if (LinuxDaemonStop(processId, out error))
+                if (!LinuxDaemonStop(processId, out error))
                     Log.Error("Relay daemon {serviceName} failed to stop", LINUX_DAEMON_SERVICE_FILE);
 
                 Log.Information("Starting Relay daemon {serviceName}", LINUX_DAEMON_SERVICE_FILE);
