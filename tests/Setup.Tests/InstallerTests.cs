@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using RelayServices.Utilities;
@@ -63,6 +64,8 @@ namespace Setup.Tests
             await InstallNewRelay();
             Program.UpdateAppSettings("VoicemailWatcher", "VoicemailBufferSize", "77");
             Program.UpdateAppSettings("urls", "urls", "http://0.0.0.0:8811", "hosting.json");
+            // an older relay's settings, with Debug where TcxEventsEnable is now
+            File.WriteAllText("/opt/lanvolix/relay/appsettings.json", File.ReadAllText("/opt/lanvolix/relay/appsettings.json").Replace("\"TcxEventsEnable\"", "\"Debug\""));
             int oldProcessId = RelayProcessId();
 
             await new Installer().RunLinuxInstaller(SharedUtilities.Action.Update, oldProcessId);
@@ -71,6 +74,21 @@ namespace Setup.Tests
             Assert.Contains("http://0.0.0.0:8811", File.ReadAllText("/opt/lanvolix/relay/hosting.json"));
             Assert.NotEqual(oldProcessId, RelayProcessId());
             Assert.True(utils.IsDaemonRunning());
+        }
+
+        [Fact]
+        public async Task UpdateStopsWithoutUpdaterFile()
+        {
+            string updaterPath = Environment.GetEnvironmentVariable("LANVOLIX_UPDATER_URL");
+            Environment.SetEnvironmentVariable("LANVOLIX_UPDATER_URL", updaterPath.Replace("3CXRelayUpdater.json", "missing.json"));
+            try
+            {
+                Assert.Null(await Record.ExceptionAsync(() => new Installer().RunLinuxInstaller(SharedUtilities.Action.Update, 0)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LANVOLIX_UPDATER_URL", updaterPath);
+            }
         }
 
         [Fact]

@@ -24,9 +24,12 @@ namespace Setup.Tests
         }
 
         [Fact]
-        public void WriteAppSettingsRewritesLegacyDebugFlag()
+        public void AppSettingsReadNothingWhenMissingAndRewriteLegacyDebugFlag()
         {
             utils.CreateDirectory(SharedUtilities.LINUX_RELAY_ROOT_PATH, out string error);
+            File.Delete(SharedUtilities.LINUX_CONFIG_PATH);
+            Assert.Equal("", utils.ReadAppSettings(out error));
+            Assert.Equal("File /opt/lanvolix/relay/appsettings.json not found.", error);
 
             Assert.True(utils.WriteAppSettings("{\"AppSettings\": {\"Debug\": \"false\"}}", out error));
             Assert.Equal("{\"AppSettings\": {\"TcxEventsEnable\": \"true\",\"TcxAllEvents\": \"False\"}}", utils.ReadAppSettings(out error));

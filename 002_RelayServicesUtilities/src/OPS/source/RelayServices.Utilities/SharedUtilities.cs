@@ -125,6 +125,7 @@ namespace RelayServices.Utilities
         public string ReadAppSettings(out string error)
         {
             string filepath = string.Empty;
+            string content = string.Empty;
             error = string.Empty;
             try
             {
@@ -138,16 +139,18 @@ namespace RelayServices.Utilities
                 {
                     using (var sr = new StreamReader(filepath))
                     {
-                        filepath = sr.ReadToEnd();
+                        content = sr.ReadToEnd();
                     }
                 }
+                else
+                    error = $"File {filepath} not found.";
             }
             catch (Exception e)
             {
                 error = e.Message;
             }
 
-            return filepath;
+            return content;
         }
 
         public bool WriteAppSettings(string config, out string error)

@@ -94,6 +94,8 @@ namespace Setup
 
                     utils.WriteInfo("Relay updater text file Path: " + updaterPath);
                     string productJson = await GetContentForFile(updaterPath);
+                    if (string.IsNullOrEmpty(productJson))
+                        return;
 
                     utils.WriteInfo("productJson: " + productJson);
                     var product = JObject.Parse(productJson);
@@ -281,6 +283,8 @@ namespace Setup
 
                 utils.WriteInfo("Relay updater text file Path: " + updaterPath);
                 string productJson = await GetContentForFile(updaterPath);
+                if (string.IsNullOrEmpty(productJson))
+                    return;
 
                 utils.WriteInfo("productJson: " + productJson);
                 var product = JObject.Parse(productJson);
@@ -525,6 +529,10 @@ namespace Setup
                 if (response.IsSuccessStatusCode)
                 {
                     strContent = await response.Content.ReadAsStringAsync();
+                }
+                else
+                {
+                    utils.WriteError($"GetContentForFile Msg:{response.StatusCode}");
                 }
             }
             catch (Exception ex)

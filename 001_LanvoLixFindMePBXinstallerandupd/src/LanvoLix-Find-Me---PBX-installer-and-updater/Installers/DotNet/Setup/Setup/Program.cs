@@ -168,25 +168,25 @@ namespace Setup
                     if (MySettings.MinimumLevel == "")
                         MySettings.MinimumLevel = "Information";
 
-                    UpdateAppSettings("VoicemailWatcher", "VoicemailBufferSize", MySettings.VoicemailBuffer.ToString(), "appsettings.json");
-                    UpdateAppSettings("VoicemailWatcher", "VoicemailFrequencySeconds", MySettings.VoicemailFrequencySeconds.ToString(), "appsettings.json");
-                    UpdateAppSettings("VoicemailWatcher", "VoicemailWatcherEnable", MySettings.VoicemailWatcherEnable.ToString(), "appsettings.json");
+                    UpdateAppSettings("VoicemailWatcher", "VoicemailBufferSize", MySettings.VoicemailBuffer?.ToString(), "appsettings.json");
+                    UpdateAppSettings("VoicemailWatcher", "VoicemailFrequencySeconds", MySettings.VoicemailFrequencySeconds?.ToString(), "appsettings.json");
+                    UpdateAppSettings("VoicemailWatcher", "VoicemailWatcherEnable", MySettings.VoicemailWatcherEnable?.ToString(), "appsettings.json");
 
 
 
-                    UpdateAppSettings("RecordingWatcher", "RecordingBufferSize", MySettings.RecordingBuffer.ToString(), "appsettings.json");
-                    UpdateAppSettings("RecordingWatcher", "RecordingWatcherEnable", MySettings.RecordingWatcherEnable.ToString(), "appsettings.json");
-                    UpdateAppSettings("CdrWatcher", "CdrBufferSize", MySettings.CdrBuffer.ToString(), "appsettings.json");
-                    UpdateAppSettings("CdrWatcher", "CdrWatcherEnable", MySettings.CdrWatcherEnable.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "RelayServicesPort", MySettings.RelayServicesPort.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "RelayServicesDnsName", MySettings.RelayServicesDnsName.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "ApplicationName", MySettings.ApplicationName.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "WebServerBindings", MySettings.WebServerBindings.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "AutoUpdateHour", MySettings.AutoUpdateHour.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "AutoUpdateMinute", MySettings.AutoUpdateMinute.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "AutoUpdateEnabled", MySettings.AutoUpdateEnabled.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "ConnectToPostgreSQL", MySettings.ConnectToPostgreSQL.ToString(), "appsettings.json");
-                    UpdateAppSettings("AppSettings", "TcxEventsEnable", MySettings.TcxEventsEnable.ToString(), "appsettings.json");
+                    UpdateAppSettings("RecordingWatcher", "RecordingBufferSize", MySettings.RecordingBuffer?.ToString(), "appsettings.json");
+                    UpdateAppSettings("RecordingWatcher", "RecordingWatcherEnable", MySettings.RecordingWatcherEnable?.ToString(), "appsettings.json");
+                    UpdateAppSettings("CdrWatcher", "CdrBufferSize", MySettings.CdrBuffer?.ToString(), "appsettings.json");
+                    UpdateAppSettings("CdrWatcher", "CdrWatcherEnable", MySettings.CdrWatcherEnable?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "RelayServicesPort", MySettings.RelayServicesPort?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "RelayServicesDnsName", MySettings.RelayServicesDnsName?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "ApplicationName", MySettings.ApplicationName?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "WebServerBindings", MySettings.WebServerBindings?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "AutoUpdateHour", MySettings.AutoUpdateHour?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "AutoUpdateMinute", MySettings.AutoUpdateMinute?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "AutoUpdateEnabled", MySettings.AutoUpdateEnabled?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "ConnectToPostgreSQL", MySettings.ConnectToPostgreSQL?.ToString(), "appsettings.json");
+                    UpdateAppSettings("AppSettings", "TcxEventsEnable", MySettings.TcxEventsEnable?.ToString(), "appsettings.json");
 
 
                     UpdateAppSettings("Licensing", "Key", MySettings.Key, "appsettings.json");
