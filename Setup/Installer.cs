@@ -179,7 +179,6 @@ namespace Setup
             utils.BashCmd("clear");
 
             string version = Assembly.GetAssembly(typeof(Installer)).GetName().Version.ToString();
-            string fileVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             string[] verArray = version.Split('.');
             version = $"{verArray[0].Trim()}.{verArray[1].Trim()}";
 
@@ -334,7 +333,7 @@ namespace Setup
                 return;
             }
 
-            utils.OpenFirewallPort("8800", out error);
+            utils.OpenFirewallPort(SharedUtilities.DEFAULT_RELAY_PORT, out error);
             if (!string.IsNullOrWhiteSpace(error))
                 utils.WriteError(error);
 
@@ -521,7 +520,7 @@ namespace Setup
         {
             SharedUtilities utils = new SharedUtilities();
 
-            dynamic strContent = "";
+            string strContent = string.Empty;
             try
             {
                 HttpResponseMessage response = await client.GetAsync(updaterPath);

@@ -33,7 +33,7 @@ namespace Setup
 
             OSPlatform platform = utils.GetPlatform();
 
-            IsWindows = (platform == OSPlatform.Windows) ? true : false;
+            IsWindows = platform == OSPlatform.Windows;
 
             if (args.Length == 0)
             {
@@ -245,7 +245,7 @@ namespace Setup
                 string appsettingPath = String.Empty;
 
                 if (IsWindows)
-                    appsettingPath = appsettingPath = @"C:/Program Files/LanvoLix/3CX LanvoLix Relay";
+                    appsettingPath = @"C:/Program Files/LanvoLix/3CX LanvoLix Relay";
                 else
                     appsettingPath = @"/opt/lanvolix/relay";
 
@@ -262,7 +262,7 @@ namespace Setup
 
 
                     // Get 'SettingName' settings from JSON data
-                    string RelayUrl = jsonObj[section][settingName];
+                    string currentValue = jsonObj[section][settingName];
 
                     // Replace setting value
                     jsonObj[section][settingName] = settingValue;
