@@ -193,12 +193,12 @@ namespace RelayServices.Utilities
             string ip = "My3cxPublicIp";
             try
             {
-                var toplip = BashCmd("dig +short myip.opendns.com @resolver1.opendns.com");
-                if (!string.IsNullOrWhiteSpace(toplip))
+                var publicIp = BashCmd("dig +short myip.opendns.com @resolver1.opendns.com");
+                if (!string.IsNullOrWhiteSpace(publicIp))
                 {
-                    var digits = toplip.Split(".").ToList();
+                    var digits = publicIp.Split(".").ToList();
                     if (digits.Count() == 4)
-                        ip = toplip;
+                        ip = publicIp;
                 }
             }
             catch (Exception)
@@ -264,7 +264,6 @@ namespace RelayServices.Utilities
             try
             {
                 string lf = Environment.NewLine;
-                string setPathVariableCmd = string.Empty;
                 const string relayDaemonServicePath = LINUX_DAEMON_SERVICE_PATH + "/" + LINUX_DAEMON_SERVICE_FILE;
                 StringBuilder sb = new StringBuilder();
 
@@ -306,7 +305,6 @@ namespace RelayServices.Utilities
             try
             {
                 string lf = Environment.NewLine;
-                string setPathVariableCmd = string.Empty;
                 const string proxyDaemonServicePath = "/etc/systemd/system/lanvolix_proxy.service";
                 const string pyPort = "8801";
                 const string pg_port = "5432";
@@ -347,7 +345,7 @@ namespace RelayServices.Utilities
 
         public void DeleteDaemonServiceFile()
         {
-            string str = BashCmd("sudo rm /etc/systemd/system/lanvolix_relay.service");
+            BashCmd("sudo rm /etc/systemd/system/lanvolix_relay.service");
         }
         
         
