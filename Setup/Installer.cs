@@ -93,7 +93,7 @@ namespace Setup
                     string updaterPath = Environment.GetEnvironmentVariable("LANVOLIX_UPDATER_URL") ?? "https://installers.example/Downloads/Updater/3CXRelayUpdater.json";
 
                     utils.WriteInfo("Relay updater text file Path: " + updaterPath);
-                    string productJson = await GetContentForFile(updaterPath);
+                    string productJson = await utils.GetContentForFile(updaterPath);
                     if (string.IsNullOrEmpty(productJson))
                         return;
 
@@ -281,7 +281,7 @@ namespace Setup
                 string updaterPath = Environment.GetEnvironmentVariable("LANVOLIX_UPDATER_URL") ?? "https://installers.example/Downloads/Updater/3CXRelayUpdater.json";
 
                 utils.WriteInfo("Relay updater text file Path: " + updaterPath);
-                string productJson = await GetContentForFile(updaterPath);
+                string productJson = await utils.GetContentForFile(updaterPath);
                 if (string.IsNullOrEmpty(productJson))
                     return;
 
@@ -528,10 +528,6 @@ namespace Setup
                 if (response.IsSuccessStatusCode)
                 {
                     strContent = await response.Content.ReadAsStringAsync();
-                }
-                else
-                {
-                    utils.WriteError($"GetContentForFile Msg:{response.StatusCode}");
                 }
             }
             catch (Exception ex)
